@@ -57,11 +57,11 @@ namespace KursBrowser
 
 		public void DoProcessListe(string path, bool bHistorisch, string nameDatum)
 		{
-			inFile = path + "\\Liste1.txt";
-			outFile = path + "\\Kurse1.part";
-			outHistory = path + "\\historisch.txt";
-			doneFile = path + "\\Kurse1.txt";
-			xmlFile = path + "\\ergebnis.xml";
+			inFile = Path.Combine(path, "Liste1.txt");
+			outFile = Path.Combine(path, "Kurse1.part");
+			outHistory = Path.Combine(path, "historisch.txt");
+			doneFile = Path.Combine(path, "Kurse1.txt");
+			xmlFile = Path.Combine(path, "ergebnis.xml");
 
 			XName rootElement = "root";
 			XElement root = new XElement(rootElement, new XAttribute("user", "biuticker"), new XAttribute("herkunft", "KursBrowser1"), new XAttribute("version", Assembly.GetEntryAssembly().GetName().Version), new XAttribute("datum", DateTime.Now.ToShortDateString()), new XAttribute("zeit", DateTime.Now.ToShortTimeString()));

@@ -80,7 +80,7 @@ namespace KursBrowser
 					string path = RK.GetValue("Arbeitsverzeichnis").ToString();
 					if (path.Length > 0 && Directory.Exists(path))
 					{
-                        StreamWriter logfile = new StreamWriter(path + "\\logKursBrowser.txt");
+                        StreamWriter logfile = new StreamWriter(Path.Combine(path, "logKursBrowser.txt"));
                         Pflege pflege = new Pflege(logfile);
                         string ausgabe = string.Format("Kursbrowser1({0}) - Datum: {1}  {2}", Assembly.GetExecutingAssembly().GetName().Version, DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString());
                         logfile.WriteLine(ausgabe);
