@@ -207,7 +207,7 @@ namespace KursBrowser
 
 				//entweder, oder
 				if (bHistorisch) element.Add(new XElement("Server", "Comdirect(historisch)"));
-				if (bHistorisch) element.Add(new XElement("Server", val[7]));
+				if (!bHistorisch) element.Add(new XElement("Server", val[7]));
 
 //Felder für historisch
 				element.Add(new XElement("ComdirectId", val[3]));
