@@ -1,5 +1,6 @@
 namespace KursBrowser
 {
+	using System.Configuration;
 	using System.Net;
 	using System.IO;
 	using System.Collections;
@@ -31,7 +32,7 @@ namespace KursBrowser
 				return null;
 			}
 			
-			string uri = "https://www.boerse-stuttgart.de/rd/de/fonds/factsheet?sSymbol=" + abfragetext;
+			string uri = ConfigurationManager.AppSettings["BoerseStuttgart"] + "/rd/de/fonds/factsheet?sSymbol=" + abfragetext;
 			logfile.WriteLine("URI: " + uri);
 
 			ArrayList arlist = ScanPage(uri, "Taxierung", ticker.wkn);
@@ -60,7 +61,7 @@ namespace KursBrowser
 				return null;
 			}
 			
-			string uri = "https://www.boerse-stuttgart.de/rd/de/aktien/factsheet?sSymbol=" + abfragetext;
+			string uri = ConfigurationManager.AppSettings["BoerseStuttgart"] + "/rd/de/aktien/factsheet?sSymbol=" + abfragetext;
 			logfile.WriteLine("URI: " + uri);
 
 			ArrayList arlist = ScanPage(uri, "Taxierung", ticker.wkn);
@@ -99,7 +100,7 @@ namespace KursBrowser
 				return null;
 			}
 			
-			string uri = "https://www.boerse-stuttgart.de/rd/de/os/factsheet?sSymbol=" + abfragetext;
+			string uri = ConfigurationManager.AppSettings["BoerseStuttgart"] + "/rd/de/os/factsheet?sSymbol=" + abfragetext;
 			logfile.WriteLine("URI: " + uri);
 
 			ArrayList arlist = ScanPage(uri, "Taxierung", ticker.wkn);
@@ -132,7 +133,7 @@ namespace KursBrowser
 				return null;
 			}
 			
-			string uri = "https://www.boerse-stuttgart.de/rd/de/search/?searchterm=" + abfragetext + "&LANG=de";
+			string uri = ConfigurationManager.AppSettings["BoerseStuttgart"] + "/rd/de/search/?searchterm=" + abfragetext + "&LANG=de";
 			logfile.WriteLine("URI: " + uri);
 
 			ArrayList arlist = ScanPage(uri, "Taxierung", ticker.wkn);
@@ -165,7 +166,7 @@ namespace KursBrowser
 				return null;
 			}
 
-			string uri = "https://www.boerse-stuttgart.de/rd/de/anleihen/factsheet?sSymbol=" + abfragetext;
+			string uri = ConfigurationManager.AppSettings["BoerseStuttgart"] + "/rd/de/anleihen/factsheet?sSymbol=" + abfragetext;
 			logfile.WriteLine("URI: " + uri);
 
 			ArrayList arlist = ScanPage(uri, "Taxierung", ticker.wkn);

@@ -2,6 +2,7 @@ namespace KursBrowser
 {
 	using System;
 	using System.Collections;
+	using System.Configuration;
 	using System.IO;
 	using System.Net;
 	using System.Xml.Linq;
@@ -97,7 +98,7 @@ namespace KursBrowser
 			while (! bFertig)
 			{
 				Console.WriteLine(von.ToShortDateString() + " - " + bis.ToShortDateString());
-				string uri = "http://www.comdirect.de/inf/kursdaten/historic.csv?DATETIME_TZ_END_RANGE_FORMATED=";
+				string uri = ConfigurationManager.AppSettings["Comdirect"] + "/inf/kursdaten/historic.csv?DATETIME_TZ_END_RANGE_FORMATED=";
 				uri += bis.ToShortDateString();
 				uri += "&WITH_EARNINGS=false&ID_NOTATION=";
 				uri += ticker.comID;
