@@ -31,7 +31,6 @@ namespace KursBrowser.Tests
 			ProcessStartInfo start = new ProcessStartInfo(programm, argumente) { UseShellExecute = false, RedirectStandardOutput = true };
 			start.EnvironmentVariables["HOME"] = home;
 			start.EnvironmentVariables["DALNOZO_SHARED"] = Path.Combine(home, "shared");
-			start.EnvironmentVariables["LANG"] = "de_DE.UTF-8";
 			return Process.Start(start);
 		}
 
