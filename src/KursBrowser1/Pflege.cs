@@ -195,7 +195,7 @@ namespace KursBrowser
 			string[] val = line.Split(delim);
 			if (val.Length >= 9)
 			{
-				XElement element = new XElement(val[1]);
+				XElement element = new XElement(System.Xml.XmlConvert.EncodeLocalName(val[1].Length > 0 ? val[1] : "_"));
 
 				//pflichtfelder
 				element.Add(new XElement("Name", val[8]));

@@ -5,6 +5,7 @@ namespace KursBrowser.Tests
 	using System.IO;
 	using System.Linq;
 	using System.Runtime.CompilerServices;
+	using System.Text;
 	using System.Xml.Linq;
 	using Xunit;
 
@@ -70,6 +71,11 @@ namespace KursBrowser.Tests
 		[Fact]
 		public void AktuelleKurseVonBoerseStuttgart()
 		{
+			// eine leere Art oder eine mit Leerzeichen ist nur unbekannt: die Zeilen danach werden noch gelesen
+			string liste = Path.Combine(arbeit, "Liste1.txt");
+			var zeilen = File.ReadAllLines(liste, Encoding.GetEncoding(1252)).ToList();
+			zeilen.InsertRange(1, new[] { "8\t\t000008\t\tX\t\tStuttgart\tBörse Stuttgart\tOhne Art", "9\tEdel metall\t000009\t\tY\t\tStuttgart\tBörse Stuttgart\tSilber" });
+			File.WriteAllLines(liste, zeilen, Encoding.GetEncoding(1252));
 			Assert.Contains("Browser1Status: 2\nServer: ?\nName: ?", Lauf("bash", Path.Combine(stubs, "start") + " " + arbeit));
 
 			var kurse = File.ReadAllLines(Path.Combine(arbeit, "Kurse1.txt")).Skip(1).Select(z => z.Split('\t')).ToDictionary(f => f[0]);
@@ -87,6 +93,8 @@ namespace KursBrowser.Tests
 			Assert.Contains("sSymbol=BAS.MUN", log);
 			Assert.Contains("Symbol nicht vorhanden oder Börsenplatz nicht implementiert.", log);
 			Assert.Contains("Art: Rohstoff", log);
+			Assert.Contains("Art: Edel_x0020_metall", log);
+			Assert.Equal("Ohne Art", kurse["8"][10]);
 
 			XElement root = XElement.Load(Path.Combine(arbeit, "ergebnis.xml"));
 			Assert.Equal("1234,56", (string)root.Element("Aktie").Element("Kurs").Attribute("kurs"));
