@@ -205,6 +205,8 @@ namespace KursBrowser
 				if (welcome && line.Length > 0) arlist.Add(line);
 
 			}
+			sr.Close();
+			wresp.Close();
 			return arlist;
 		}
 

@@ -46,6 +46,8 @@ namespace KursBrowser
 				if (welcome && line.Length > 0) arlist.Add(line);
 				if (line.StartsWith("Datum;Zeit")) welcome = true;
 			}
+			sr.Close();
+			wresp.Close();
 			int cnt = 0;
 
 			foreach (string val in arlist)
