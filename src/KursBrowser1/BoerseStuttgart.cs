@@ -205,7 +205,6 @@ namespace KursBrowser
 				if (welcome && line.Length > 0) arlist.Add(line);
 
 			}
-			sr.Close();
 			wresp.Close();
 			return arlist;
 		}

@@ -46,7 +46,6 @@ namespace KursBrowser
 				if (welcome && line.Length > 0) arlist.Add(line);
 				if (line.StartsWith("Datum;Zeit")) welcome = true;
 			}
-			sr.Close();
 			wresp.Close();
 			int cnt = 0;
 
