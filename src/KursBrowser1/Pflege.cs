@@ -90,16 +90,16 @@ namespace KursBrowser
 
 			if (bHistorisch)
 			{
-				DateTime von = DateTime.Now;
-				DateTime bis = new DateTime(2010, 1, 1);
+				DateTime bis = DateTime.Now;
+				DateTime von = new DateTime(2010, 1, 1);
 				if (nameDatum.Length == 25)
 				{
 					string d1 = nameDatum.Substring(0,10);
 					string d2 = nameDatum.Substring(15,10);
-					DateTime.TryParse(d1, out bis);
-					DateTime.TryParse(d2, out von);
+					DateTime.TryParse(d1, out von);
+					DateTime.TryParse(d2, out bis);
 				}
-				DoProcessHistorisch(root, bis, von);
+				DoProcessHistorisch(root, von, bis);
 				return;
 			}
 			/* Ausgabe an DalnozoTicker */
