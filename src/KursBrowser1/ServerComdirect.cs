@@ -75,7 +75,7 @@ namespace KursBrowser
 					cnt++;
 				}
 			}
-			return cnt < 70 ? true : false;
+			return cnt < 70;
 		}
 		public static void ScanHistorisch(XElement el, DateTime vonDate, DateTime bisDate)
 		{
