@@ -73,10 +73,10 @@ namespace KursBrowser
 
 				using (StreamReader sr = new StreamReader(inFile, codep))
 				{
-					string headLine = sr.ReadLine();
-					while ((headLine = sr.ReadLine()) != null)
+					string line = sr.ReadLine();
+					while ((line = sr.ReadLine()) != null)
 					{
-						XElement el = ReadAktieFromLine(headLine, bHistorisch);
+						XElement el = ReadAktieFromLine(line, bHistorisch);
 						if (el != null) root.Add(el);
 					}
 				}
