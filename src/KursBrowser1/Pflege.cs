@@ -156,25 +156,25 @@ namespace KursBrowser
 						XElement elUri = new XElement("Uri", ticker.uri);
 						el.Add(elUri);
 					}
-					XElement el1 = new XElement("Kurs");
+					XElement elKurs = new XElement("Kurs");
 					if (ticker.datum.Length > 0)
-						el1.Add(new XAttribute("datum", ticker.datum));
+						elKurs.Add(new XAttribute("datum", ticker.datum));
 					if (ticker.zeit.Length > 0)
-						el1.Add(new XAttribute("zeit", ticker.zeit));
+						elKurs.Add(new XAttribute("zeit", ticker.zeit));
 					if (ticker.kurs.Length > 0)
-						el1.Add(new XAttribute("kurs", ticker.kurs));
+						elKurs.Add(new XAttribute("kurs", ticker.kurs));
 					if (ticker.erster.Length > 0)
-						el1.Add(new XAttribute("erster", ticker.erster));
+						elKurs.Add(new XAttribute("erster", ticker.erster));
 					if (ticker.hoch.Length > 0)
-						el1.Add(new XAttribute("hoch", ticker.hoch));
+						elKurs.Add(new XAttribute("hoch", ticker.hoch));
 					if (ticker.tief.Length > 0)
-						el1.Add(new XAttribute("tief", ticker.tief));
+						elKurs.Add(new XAttribute("tief", ticker.tief));
 					if (ticker.volumen.Length > 0)
-						el1.Add(new XAttribute("volumen", ticker.volumen));
+						elKurs.Add(new XAttribute("volumen", ticker.volumen));
 					if (ticker.plusminus.Length > 0)
-						el1.Add(new XAttribute("plusminus", ticker.plusminus));
+						elKurs.Add(new XAttribute("plusminus", ticker.plusminus));
 
-					el.Add(el1);
+					el.Add(elKurs);
 
 					/* Ausgabe ..txt */
 /*		id	wkn	datum	zeit	erster	hoch	tief	kurs	plusminus	volumen	name */

@@ -51,20 +51,20 @@ namespace KursBrowser
 
 			foreach (string val in arlist)
 			{
-				XElement el1 = new XElement("Kurs");
+				XElement elKurs = new XElement("Kurs");
 				char[] delim = { ';' };
 				string[] values = val.Split(delim);
 				if (values.Length >= 7 && values[0].Length == 10)
 				{
-					el1.Add(new XAttribute("datum", values[0]));
-					el1.Add(new XAttribute("erster", Clean(values[2])));       
-					el1.Add(new XAttribute("hoch", Clean(values[3]))); 
-					el1.Add(new XAttribute("tief", Clean(values[4])));
-					el1.Add(new XAttribute("schluss", Clean(values[5])));
+					elKurs.Add(new XAttribute("datum", values[0]));
+					elKurs.Add(new XAttribute("erster", Clean(values[2])));       
+					elKurs.Add(new XAttribute("hoch", Clean(values[3]))); 
+					elKurs.Add(new XAttribute("tief", Clean(values[4])));
+					elKurs.Add(new XAttribute("schluss", Clean(values[5])));
 					string volume = values[6].Replace(".", "").Replace(",00", "");
-					el1.Add(new XAttribute("volumen", volume));
+					elKurs.Add(new XAttribute("volumen", volume));
 
-					el.Add(el1);
+					el.Add(elKurs);
 
 					if (sw != null)
 					{
