@@ -107,12 +107,12 @@ namespace KursBrowser
 
             setBrowser1Status( 2);
             /* DalnozoTicker ist ggf im Modus warten auf Ende bei historischen Abfragen */
-            int _dalnozoTickerHandle = getHandle();
-            if (bHistorisch && _dalnozoTickerHandle > 0)
+            int dalnozoTickerHandle = getHandle();
+            if (bHistorisch && dalnozoTickerHandle > 0)
             {
-                Console.WriteLine("PostMessage " + _dalnozoTickerHandle);
+                Console.WriteLine("PostMessage " + dalnozoTickerHandle);
                 const int WM_NET_COMMIT = 0x8083;
-                PostMessage(_dalnozoTickerHandle, WM_NET_COMMIT, 0, 3);
+                PostMessage(dalnozoTickerHandle, WM_NET_COMMIT, 0, 3);
             }
 			Console.WriteLine("Done!");
 		}
